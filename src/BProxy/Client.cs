@@ -52,7 +52,7 @@ namespace BProxy
         private string _clientSecret = @"YOUR_CLIENT_SECRET";
         private readonly long _accountID = 0; // must replace with your cTrader account
         private readonly string AccountType = "Demo"; // must be live or demo
-        private readonly string TokenURL = "http://203.0.113.10:8888/tokencommand/";
+        private readonly string TokenURL = Environment.GetEnvironmentVariable("BPROXY_TOKEN_URL") ?? "http://203.0.113.10:8888/tokencommand/";
 
         private string _token; // will use above if no existing valid token
         private string OldToken;
@@ -102,7 +102,7 @@ namespace BProxy
 
         private readonly HttpListener Listener = new HttpListener()
         {
-            Prefixes = { $"http://203.0.113.11:{Port}/" }
+            Prefixes = { $"http://{Environment.GetEnvironmentVariable("BPROXY_HOST") ?? "203.0.113.11"}:{Port}/" }
         };
 
         private Task? _mainLoop;

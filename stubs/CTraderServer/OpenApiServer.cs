@@ -21,7 +21,7 @@ namespace CTraderServer
             public long Id;
             public long Point; // One step of the last digit; prices are x 100000
             public long Bid;
-            public long Ask;
+            public long Ask => Bid + Spread * Point;
             public double SwapLong;
             public double SwapShort;
         }
@@ -60,14 +60,11 @@ namespace CTraderServer
             foreach (var line in File.ReadLines(Path.Combine(AppContext.BaseDirectory, "symbols.csv")).Skip(1))
             {
                 var fields = line.Split(',');
-                var point = (long)Math.Pow(10, 5 - int.Parse(fields[2]));
-                var bid = (long)Math.Round(double.Parse(fields[3], CultureInfo.InvariantCulture) * Scale);
                 var symbol = new Symbol
                 {
                     Id = long.Parse(fields[0]),
-                    Point = point,
-                    Bid = bid,
-                    Ask = bid + Spread * point,
+                    Point = (long)Math.Pow(10, 5 - int.Parse(fields[2])),
+                    Bid = (long)Math.Round(double.Parse(fields[3], CultureInfo.InvariantCulture) * Scale),
                     SwapLong = double.Parse(fields[4], CultureInfo.InvariantCulture),
                     SwapShort = double.Parse(fields[5], CultureInfo.InvariantCulture)
                 };
@@ -292,7 +289,6 @@ namespace CTraderServer
                     foreach (var symbol in _symbols.Values)
                     {
                         symbol.Bid += _random.Next(-5, 6) * symbol.Point;
-                        symbol.Ask = symbol.Bid + Spread * symbol.Point;
                     }
                     MatchOrders(1);
                     MatchOrders(2);

@@ -87,6 +87,7 @@ namespace BProxy.Tests
         public void PricesGivesBidBelowAskWithEachSymbolsDecimalsAndMoves()
         {
             Send("start");
+            Thread.Sleep(1200); // The first prices arrive just after the subscription
             var prices = Numbers(Send("prices"), "Prices: ");
             Assert.Equal(124, prices.Length);
             for (int i = 0; i < 62; i++)
@@ -125,6 +126,7 @@ namespace BProxy.Tests
         {
             Send("start");
             Assert.Matches(@"^Order (accepted ID: \d+|filled)$", Send("sell", "token:0", "volume:1", "price:0.5"));
+            Thread.Sleep(1200); // The fill may follow the answer, on the next tick at most
             Assert.Equal("Order filled", Send("orderstatus"));
             var positionId = Regex.Match(Send("reconcile"), "\"positionId\": \"(\\d+)\"").Groups[1].Value;
             Assert.NotEqual("", positionId);

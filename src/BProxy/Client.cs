@@ -237,7 +237,10 @@ namespace BProxy
                         if (stopWatch.Elapsed.TotalSeconds > PriceTimeout)
                         {
                             Disconnect(false);
-                            Connect();
+                            if (Connect() == false)
+                            {
+                                return false;
+                            }
                             Thread.Sleep(1000);
                         }
                         Reply = "Prices: ";

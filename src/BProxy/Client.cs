@@ -105,7 +105,7 @@ namespace BProxy
             Prefixes = { $"http://{Environment.GetEnvironmentVariable("BPROXY_HOST") ?? "203.0.113.11"}:{Port}/" }
         };
 
-        private Task? _mainLoop;
+        private Task _mainLoop;
 
         public void StartWebServer()
         {
@@ -189,15 +189,12 @@ namespace BProxy
                 string AnswerString = "";
                 if (context.Request.HttpMethod == "GET")
                 {
-                    var URL = context.Request.Url;
-                    string SearchString = URL.AbsolutePath;
+                    string SearchString = context.Request.Url.AbsolutePath;
                     // Have only preceding "/"
                     if (SearchString.IndexOf(CommandText) == 1)
                     {
                         var CommandString = SearchString.Remove(0, CommandText.Length + 2); // To remove "/command/" part of path
-                        var Request = context.Request;
-                        var res = ProcessCommand(CommandString, Request);
-                        if (res == true)
+                        if (ProcessCommand(CommandString, context.Request) == true)
                         {
                             AnswerString = Reply;
                         }
@@ -308,8 +305,7 @@ namespace BProxy
                 case "swaps":
                     if (isSpotsSubscribed == true)
                     {
-                        var res = GetSwapRates();
-                        if (res == true)
+                        if (GetSwapRates() == true)
                         {
                             Reply = "SwapRates: ";
                             for (int i = 0; i < NumberTokens; i++)
@@ -333,8 +329,7 @@ namespace BProxy
                     }
                     break;
                 case "start":
-                    var res1 = Connect();
-                    if (res1 == true)
+                    if (Connect() == true)
                     {
                         Reply = "Connected";
                     }
@@ -346,8 +341,7 @@ namespace BProxy
                 case "stop":
                     if (isSpotsSubscribed == true)
                     {
-                        var res2 = Disconnect(true);
-                        if (res2 == true)
+                        if (Disconnect(true) == true)
                         {
                             Reply = "Disconnected";
                         }
@@ -411,8 +405,7 @@ namespace BProxy
                 case "cash":
                     if (isSpotsSubscribed == true)
                     {
-                        var res6 = GetCash();
-                        if (res6 == false)
+                        if (GetCash() == false)
                         {
                             return false;
                         }
@@ -426,8 +419,7 @@ namespace BProxy
                 case "reconcile":
                     if (isSpotsSubscribed == true)
                     {
-                        var res7 = Reconcile();
-                        if (res7 == false)
+                        if (Reconcile() == false)
                         {
                             return false;
                         }
@@ -800,7 +792,7 @@ namespace BProxy
 
             var spotData = SpotReference[Token];
 
-            isExecuted = false; ;
+            isExecuted = false;
             isError = false;
             isTokenInvalid = false;
 
@@ -889,7 +881,7 @@ namespace BProxy
             }
 
             var spotData = SpotReference[Token];
-            isExecuted = false; ;
+            isExecuted = false;
             isError = false;
             isTokenInvalid = false;
             var closePosition = new ProtoOANewOrderReq
@@ -960,7 +952,7 @@ namespace BProxy
                 return false;
             }
 
-            isExecuted = false; ;
+            isExecuted = false;
             isError = false;
             isTokenInvalid = false;
 

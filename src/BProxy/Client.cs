@@ -81,7 +81,7 @@ namespace BProxy
         private string[] TokenStrings;
         private string URLResponse;
 
-        private readonly string TestString = "\"symbolId\":";
+        private readonly string SymbolIdString = "\"symbolId\":";
         private readonly string AccessTokenString = "accesstoken:";
         private readonly string InvalidTokenString = "CH_ACCESS_TOKEN_INVALID";
         private readonly int WaitTime = 100; // Polling time wait in ms
@@ -600,7 +600,7 @@ namespace BProxy
             }
 
 
-            var spotEvent = new ProtoOASubscribeSpotsReq
+            var spotRequest = new ProtoOASubscribeSpotsReq
             {
                 CtidTraderAccountId = _accountID
             };
@@ -608,9 +608,9 @@ namespace BProxy
             for (int i = 0; i < NumberTokens; i++)
             {
                 var spotData = SpotReference[i];
-                spotEvent.SymbolId.Add(spotData.cTraderSymbolID);
+                spotRequest.SymbolId.Add(spotData.cTraderSymbolID);
             }
-            _client.SendMessage(spotEvent).Wait();
+            _client.SendMessage(spotRequest).Wait();
             for (int i = 0; (i < NumberWaits) && (isSpotsSubscribed == false); i++)
             {
                 Thread.Sleep(WaitTime);
@@ -884,7 +884,7 @@ namespace BProxy
             isExecuted = false;
             isError = false;
             isTokenInvalid = false;
-            var closePosition = new ProtoOANewOrderReq
+            var openPosition = new ProtoOANewOrderReq
             {
                 CtidTraderAccountId = _accountID,
                 SymbolId = spotData.cTraderSymbolID,
@@ -896,7 +896,7 @@ namespace BProxy
                 ExpirationTimestamp = ((DateTimeOffset)DateTime.Now.AddMinutes(1.0)).ToUnixTimeMilliseconds()
             };
 
-            _client.SendMessage(closePosition).Wait(); // Send the order and hopefully get a response inside the event handlers
+            _client.SendMessage(openPosition).Wait(); // Send the order and hopefully get a response inside the event handlers
             int loop;
             for (loop = 0; (loop < NumberWaits) && (isExecuted == false) && (isError == false) && (isTokenInvalid == false); loop++)
             {
@@ -993,13 +993,13 @@ namespace BProxy
             isExecuted = false; 
             isError = false;
             isTokenInvalid = false;
-            var closePosition = new ProtoOACancelOrderReq
+            var cancelOrder = new ProtoOACancelOrderReq
             {
                 CtidTraderAccountId = _accountID,
                 OrderId = OrderID,
             };
 
-            _client.SendMessage(closePosition).Wait(); // Send the order and hopefully get a response inside the event handlers
+            _client.SendMessage(cancelOrder).Wait(); // Send the order and hopefully get a response inside the event handlers
             int loop;
             for (loop = 0; (loop < NumberWaits) && (isExecuted == false) && (isError == false) && (isTokenInvalid == false); loop++)
             {
@@ -1044,7 +1044,7 @@ namespace BProxy
             MessageString = message.ToString();
             if (MessageString != null)
             {
-                if (MessageString.IndexOf(TestString) > 0)
+                if (MessageString.IndexOf(SymbolIdString) > 0)
                 {
                     // If this is true then it must be the symbol reply we need
                     try
@@ -1102,7 +1102,7 @@ namespace BProxy
             Console.WriteLine(MessageString);
             if (MessageString != null)
             {
-                if (MessageString.IndexOf(TestString) > 0)
+                if (MessageString.IndexOf(SymbolIdString) > 0)
                 {
                     // If this is true then it must be the symbol by ID reply we need
                     try
